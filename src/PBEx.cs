@@ -25,6 +25,11 @@ class PBEx
 		public int PageMargin_Left;
 
 		public PdfSharp.Drawing.XBrush Color;
+
+		static PBIDObjectData()
+		{
+			PdfSharp.Fonts.GlobalFontSettings.FallbackFontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
+		}
 	}
 
 	public const int PBEx_PDF_Font_Normal = 0;
@@ -95,7 +100,7 @@ class PBEx
 			PBIDObject[ID].PDF = new PdfSharp.Pdf.PdfDocument();
 			PBIDObject[ID].Page = PBIDObject[ID].PDF.AddPage();
 
-			PBIDObject[ID].Font = new PdfSharp.Drawing.XFont("Arial", 20, PdfSharp.Drawing.XFontStyle.Regular);
+			PBIDObject[ID].Font = new PdfSharp.Drawing.XFont("Arial", 20, PdfSharp.Drawing.XFontStyleEx.Regular);
 			Output = "NoError";
 		}
 		catch(Exception e)
@@ -645,26 +650,26 @@ class PBEx
 	{
 		try
 		{
-			PdfSharp.Drawing.XFontStyle TempFontStyle = PdfSharp.Drawing.XFontStyle.Regular;
+			PdfSharp.Drawing.XFontStyleEx TempFontStyle = PdfSharp.Drawing.XFontStyleEx.Regular;
 
 			if((FontStyle & PBEx.PBEx_PDF_Font_Bold) == PBEx.PBEx_PDF_Font_Bold)
 			{
-				TempFontStyle |= PdfSharp.Drawing.XFontStyle.Bold;
+				TempFontStyle |= PdfSharp.Drawing.XFontStyleEx.Bold;
 			}
 
 			if((FontStyle & PBEx.PBEx_PDF_Font_Italic) == PBEx.PBEx_PDF_Font_Italic)
 			{
-				TempFontStyle |= PdfSharp.Drawing.XFontStyle.Italic;
+				TempFontStyle |= PdfSharp.Drawing.XFontStyleEx.Italic;
 			}
 
 			if((FontStyle & PBEx.PBEx_PDF_Font_Strikeout) == PBEx.PBEx_PDF_Font_Strikeout)
 			{
-				TempFontStyle |= PdfSharp.Drawing.XFontStyle.Strikeout;
+				TempFontStyle |= PdfSharp.Drawing.XFontStyleEx.Strikeout;
 			}
 
 			if((FontStyle & PBEx.PBEx_PDF_Font_Underline) == PBEx.PBEx_PDF_Font_Underline)
 			{
-				TempFontStyle |= PdfSharp.Drawing.XFontStyle.Underline;
+				TempFontStyle |= PdfSharp.Drawing.XFontStyleEx.Underline;
 			}
 
 			PBIDObject[ID].Font = new PdfSharp.Drawing.XFont(FontName, (double)FontSize, TempFontStyle);
