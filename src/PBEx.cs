@@ -787,6 +787,7 @@ class PBEx
 				PBIDObject[ID] = new PBIDObjectData();
 			}
 			PBIDObject[ID].PDF = PdfSharp.Pdf.IO.PdfReader.Open(Path, Password);
+			PBIDObject[ID].Page = PBIDObject[ID].PDF.Pages[PBIDObject[ID].PDF.Pages.Count - 1];
 			Output = "NoError";
 		}
 		catch(Exception e)
