@@ -887,15 +887,6 @@ class PBEx
 	{
 		try
 		{
-               if(Orientation == PBEx_PDF_PageOrientation_Portrait)
-               {
-                    PBIDObject[ID].Page.Orientation = PdfSharp.PageOrientation.Portrait;
-               }
-               else if(Orientation == PBEx_PDF_PageOrientation_Landscape)
-               {
-                    PBIDObject[ID].Page.Orientation = PdfSharp.PageOrientation.Landscape;
-               }
-
                if(Size == PBEx_PDF_PageSize_A0)
                {
                     PBIDObject[ID].Page.Size = PdfSharp.PageSize.A0;
@@ -973,6 +964,15 @@ class PBEx
                     PBIDObject[ID].Page.Size = PdfSharp.PageSize.A4;
                }
 
+               if(Orientation == PBEx_PDF_PageOrientation_Portrait)
+               {
+                    PBIDObject[ID].Page.Orientation = PdfSharp.PageOrientation.Portrait;
+               }
+               else if(Orientation == PBEx_PDF_PageOrientation_Landscape)
+               {
+                    PBIDObject[ID].Page.Orientation = PdfSharp.PageOrientation.Landscape;
+               }
+
 			return 1;
 		}
 		catch (Exception e)
@@ -993,79 +993,88 @@ class PBEx
 		}
 	}
 
+	private static bool IsPageSize(PdfSharp.Pdf.PdfPage Page, PdfSharp.PageSize Size)
+	{
+		XSize TempSize = PdfSharp.PageSizeConverter.ToSize(Size);
+		double TempWidth = Page.Width.Point;
+		double TempHeight = Page.Height.Point;
+
+		return (Math.Abs(TempWidth - TempSize.Width) < 1 && Math.Abs(TempHeight - TempSize.Height) < 1) || (Math.Abs(TempWidth - TempSize.Height) < 1 && Math.Abs(TempHeight - TempSize.Width) < 1);
+	}
+
      public static int GetPDFPageSize(int ID, IntPtr ErrorOutput)
 	{
 		try
 		{
-               if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.A0)
+               if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.A0))
                {
                     return PBEx_PDF_PageSize_A0;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.A1)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.A1))
                {
                     return PBEx_PDF_PageSize_A1;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.A2)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.A2))
                {
                     return PBEx_PDF_PageSize_A2;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.A3)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.A3))
                {
                     return PBEx_PDF_PageSize_A3;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.A4)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.A4))
                {
                     return PBEx_PDF_PageSize_A4;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.A5)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.A5))
                {
                     return PBEx_PDF_PageSize_A5;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.B0)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.B0))
                {
                     return PBEx_PDF_PageSize_B0;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.B1)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.B1))
                {
                     return PBEx_PDF_PageSize_B1;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.B2)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.B2))
                {
                     return PBEx_PDF_PageSize_B2;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.B3)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.B3))
                {
                     return PBEx_PDF_PageSize_B3;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.B4)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.B4))
                {
                     return PBEx_PDF_PageSize_B4;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.B5)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.B5))
                {
                     return PBEx_PDF_PageSize_B5;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.RA0)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.RA0))
                {
                     return PBEx_PDF_PageSize_RA0;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.RA1)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.RA1))
                {
                     return PBEx_PDF_PageSize_RA1;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.RA2)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.RA2))
                {
                     return PBEx_PDF_PageSize_RA2;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.RA3)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.RA3))
                {
                     return PBEx_PDF_PageSize_RA3;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.RA4)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.RA4))
                {
                     return PBEx_PDF_PageSize_RA4;
                }
-               else if(PBIDObject[ID].Page.Size == PdfSharp.PageSize.RA5)
+               else if(IsPageSize(PBIDObject[ID].Page, PdfSharp.PageSize.RA5))
                {
                     return PBEx_PDF_PageSize_RA5;
                }
