@@ -123,7 +123,7 @@ class PBEx
 
 			if(ID == -1)
 			{
-				for(int i = 0; i < PBIDObject.Length; i++)
+				for(int i = 1; i < PBIDObject.Length; i++)
 				{
 					if(PBIDObject[i] == null)
 					{	
@@ -810,7 +810,7 @@ class PBEx
 
 			if(ID == -1)
 			{
-				for(int i = 0; i < PBIDObject.Length; i++)
+				for(int i = 1; i < PBIDObject.Length; i++)
 				{
 					if(PBIDObject[i] == null)
 					{	
