@@ -66,14 +66,14 @@ class PBEx
 	{
 		if (args.Name.Substring(0, args.Name.IndexOf(",")) == "PdfSharp")
 		{
-			System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PBEx.PdfSharp.dll");
+			using System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PBEx.PdfSharp.dll");
 			byte[] ba = new byte[stream.Length];
 			stream.Read(ba, 0, (int)ba.Length);
 			return Assembly.Load(ba);
 		}
 		if (args.Name.Substring(0, args.Name.IndexOf(",")) == "PdfSharp.Charting")
 		{
-			System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PBEx.PdfSharp.Charting.dll");
+			using System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PBEx.PdfSharp.Charting.dll");
 			byte[] ba = new byte[stream.Length];
 			stream.Read(ba, 0, (int)ba.Length);
 			return Assembly.Load(ba);
@@ -101,6 +101,7 @@ class PBEx
 			PBIDObject[ID].Page = PBIDObject[ID].PDF.AddPage();
 
 			PBIDObject[ID].Font = new PdfSharp.Drawing.XFont("Arial", 20, PdfSharp.Drawing.XFontStyleEx.Regular);
+			PBIDObject[ID].Color = PdfSharp.Drawing.XBrushes.Black;
 			Output = "NoError";
 		}
 		catch(Exception e)
@@ -116,6 +117,7 @@ class PBEx
 		try
 		{
 			AppDomain currentDomain = AppDomain.CurrentDomain;
+			currentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 			currentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 
 			string TempChar = "";
@@ -438,7 +440,7 @@ class PBEx
 	{
 		try
 		{
-			XGraphics Graphic = XGraphics.FromPdfPage(PBIDObject[ID].Page);
+			using XGraphics Graphic = XGraphics.FromPdfPage(PBIDObject[ID].Page);
 			XTextFormatter Formatter = new XTextFormatter(Graphic);
 
 			Formatter.DrawString(Text, PBIDObject[ID].Font, PBIDObject[ID].Color, new XRect((double)PBIDObject[ID].PageMargin_Left, (double)PBIDObject[ID].PageMargin_Top, ((double)(PBIDObject[ID].Page.Width) - (PBIDObject[ID].PageMargin_Right + PBIDObject[ID].PageMargin_Left)), ((double)(PBIDObject[ID].Page.Height) - (PBIDObject[ID].PageMargin_Bottom + PBIDObject[ID].PageMargin_Top))), XStringFormats.TopLeft);
@@ -468,8 +470,8 @@ class PBEx
 	{
 		try
 		{
-			XGraphics Graphic = XGraphics.FromPdfPage(PBIDObject[ID].Page);
-			PdfSharp.Drawing.XImage ImageFile = PdfSharp.Drawing.XImage.FromFile(Path);
+			using XGraphics Graphic = XGraphics.FromPdfPage(PBIDObject[ID].Page);
+			using PdfSharp.Drawing.XImage ImageFile = PdfSharp.Drawing.XImage.FromFile(Path);
 
 			int realWidth = 0;
 			int realHeight = 0;
@@ -591,6 +593,7 @@ class PBEx
 			PBIDObject[ID].PDF.Close();
 			PBIDObject[ID].PDF.Dispose();
 			PBIDObject[ID].PDF = null;
+			PBIDObject[ID] = null;
 
 			return 1;
 		}
@@ -788,6 +791,8 @@ class PBEx
 			}
 			PBIDObject[ID].PDF = PdfSharp.Pdf.IO.PdfReader.Open(Path, Password);
 			PBIDObject[ID].Page = PBIDObject[ID].PDF.Pages[PBIDObject[ID].PDF.Pages.Count - 1];
+			PBIDObject[ID].Font = new PdfSharp.Drawing.XFont("Arial", 20, PdfSharp.Drawing.XFontStyleEx.Regular);
+			PBIDObject[ID].Color = PdfSharp.Drawing.XBrushes.Black;
 			Output = "NoError";
 		}
 		catch(Exception e)
@@ -803,6 +808,7 @@ class PBEx
 		try
 		{
 			AppDomain currentDomain = AppDomain.CurrentDomain;
+			currentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 			currentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 
 			string TempChar = "";
@@ -825,6 +831,11 @@ class PBEx
 
 			if(TempChar.Substring(0, 6) == "Error:")
 			{
+				if(TempChar.Length > 120)
+				{
+					TempChar = TempChar.Substring(0, 120);
+				}
+
 				byte[] TempByte = Encoding.Unicode.GetBytes(TempChar + "\0");
 				Marshal.Copy(TempByte, 0, ErrorOutput, TempByte.Length);
 				return 0;

@@ -139,12 +139,14 @@ public class PBExTests
 	}
 
 	[Fact]
-	public void FontFlagsMapToStylesAndTextNeedsAColour()
+	public void FontFlagsMapToStylesAndTextIsBlackByDefault()
 	{
 		int ID = 130;
+		string PathName = TempPath();
 		Assert.Equal(1, PBEx.CreatePDF(ID, E));
-		Assert.Equal(0, PBEx.AddPDFText(ID, "No colour", E));
-		Assert.Contains("brush", Error());
+		Assert.Equal(1, PBEx.AddPDFText(ID, "Black", E));
+		Assert.Equal(1, PBEx.SavePDF(ID, PathName, E));
+		Assert.Contains("rg: 0 0 0", Content(PathName, 0));
 
 		Assert.Equal(1, PBEx.SetPDFFont(ID, "Arial", 10, PBEx.PBEx_PDF_Font_Italic | PBEx.PBEx_PDF_Font_Strikeout, E));
 		Assert.Equal(PdfSharp.Drawing.XFontStyleEx.Italic | PdfSharp.Drawing.XFontStyleEx.Strikeout, PBEx.PBIDObject[ID].Font.Style);
@@ -225,6 +227,7 @@ public class PBExTests
 
 		Assert.Equal(1, PBEx.OpenPDF(ID, PathName, "", E));
 		Assert.Equal(2, PBEx.GetPDFPageTotal(ID, E));
+		Assert.Equal(1, PBEx.AddPDFText(ID, "Added", E));
 		Assert.Equal("Written elsewhere", Get(PBEx.GetPDFTitle, ID));
 		Marshal.WriteInt16(E, 0);
 		Assert.Equal(0, PBEx.GetPDFPageSize(ID, E));
@@ -265,6 +268,10 @@ public class PBExTests
 		Assert.Equal(1, PBEx.ClosePDF(ID, E));
 		Assert.Equal(0, PBEx.IsPDF(ID, E));
 		Assert.Equal(0, PBEx.ClosePDF(ID, E));
+
+		int NewID = PBEx.CreatePDF(-1, E);
+		Assert.Equal(1, PBEx.ClosePDF(NewID, E));
+		Assert.Equal(NewID, PBEx.CreatePDF(-1, E));
 	}
 
 	[Fact]
@@ -303,6 +310,9 @@ public class PBExTests
 			Marshal.WriteInt16(E, i, 'x');
 		}
 		Assert.Equal(0, PBEx.SavePDF(ID, "/missing/" + new string('a', 200) + "/file.pdf", E));
+		Assert.Equal(120, Error().Length);
+		Assert.Equal('x', (char)Marshal.ReadInt16(E, 242));
+		Assert.Equal(0, PBEx.OpenPDF(ID + 1, "/missing/" + new string('a', 200) + "/file.pdf", "", E));
 		Assert.Equal(120, Error().Length);
 		Assert.Equal('x', (char)Marshal.ReadInt16(E, 242));
 	}
