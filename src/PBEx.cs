@@ -68,14 +68,14 @@ class PBEx
 		{
 			using System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PBEx.PdfSharp.dll");
 			byte[] ba = new byte[stream.Length];
-			stream.Read(ba, 0, (int)ba.Length);
+			stream.Read(ba, 0, ba.Length);
 			return Assembly.Load(ba);
 		}
 		if (args.Name.Substring(0, args.Name.IndexOf(",")) == "PdfSharp.Charting")
 		{
 			using System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PBEx.PdfSharp.Charting.dll");
 			byte[] ba = new byte[stream.Length];
-			stream.Read(ba, 0, (int)ba.Length);
+			stream.Read(ba, 0, ba.Length);
 			return Assembly.Load(ba);
 		}
 		return null;
@@ -443,7 +443,7 @@ class PBEx
 			using XGraphics Graphic = XGraphics.FromPdfPage(PBIDObject[ID].Page);
 			XTextFormatter Formatter = new XTextFormatter(Graphic);
 
-			Formatter.DrawString(Text, PBIDObject[ID].Font, PBIDObject[ID].Color, new XRect((double)PBIDObject[ID].PageMargin_Left, (double)PBIDObject[ID].PageMargin_Top, ((double)(PBIDObject[ID].Page.Width) - (PBIDObject[ID].PageMargin_Right + PBIDObject[ID].PageMargin_Left)), ((double)(PBIDObject[ID].Page.Height) - (PBIDObject[ID].PageMargin_Bottom + PBIDObject[ID].PageMargin_Top))), XStringFormats.TopLeft);
+			Formatter.DrawString(Text, PBIDObject[ID].Font, PBIDObject[ID].Color, new XRect(PBIDObject[ID].PageMargin_Left, PBIDObject[ID].PageMargin_Top, PBIDObject[ID].Page.Width.Point - (PBIDObject[ID].PageMargin_Right + PBIDObject[ID].PageMargin_Left), PBIDObject[ID].Page.Height.Point - (PBIDObject[ID].PageMargin_Bottom + PBIDObject[ID].PageMargin_Top)), XStringFormats.TopLeft);
 			Graphic.Dispose();
 
 			return 1;
@@ -508,11 +508,11 @@ class PBEx
 
 			if((Width == -1) && (Height == -1))
 			{
-				Graphic.DrawImage(ImageFile, (double)X, (double)Y);
+				Graphic.DrawImage(ImageFile, X, Y);
 			}
 			else
 			{
-				Graphic.DrawImage(ImageFile, (double)X, (double)Y, (double)realWidth, (double)realHeight);
+				Graphic.DrawImage(ImageFile, X, Y, realWidth, realHeight);
 			}
 			Graphic.Dispose();
 
@@ -675,7 +675,7 @@ class PBEx
 				TempFontStyle |= PdfSharp.Drawing.XFontStyleEx.Underline;
 			}
 
-			PBIDObject[ID].Font = new PdfSharp.Drawing.XFont(FontName, (double)FontSize, TempFontStyle);
+			PBIDObject[ID].Font = new PdfSharp.Drawing.XFont(FontName, FontSize, TempFontStyle);
 
 			return 1;
 		}
