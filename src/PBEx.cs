@@ -162,7 +162,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -187,7 +187,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -212,7 +212,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -237,7 +237,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -262,7 +262,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -287,7 +287,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -314,7 +314,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -341,7 +341,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -368,7 +368,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -395,7 +395,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -422,7 +422,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -452,7 +452,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -522,7 +522,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -547,7 +547,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -572,7 +572,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -601,7 +601,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -635,7 +635,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -655,22 +655,22 @@ class PBEx
 		{
 			PdfSharp.Drawing.XFontStyleEx TempFontStyle = PdfSharp.Drawing.XFontStyleEx.Regular;
 
-			if((FontStyle & PBEx.PBEx_PDF_Font_Bold) == PBEx.PBEx_PDF_Font_Bold)
+			if((FontStyle & PBEx_PDF_Font_Bold) == PBEx_PDF_Font_Bold)
 			{
 				TempFontStyle |= PdfSharp.Drawing.XFontStyleEx.Bold;
 			}
 
-			if((FontStyle & PBEx.PBEx_PDF_Font_Italic) == PBEx.PBEx_PDF_Font_Italic)
+			if((FontStyle & PBEx_PDF_Font_Italic) == PBEx_PDF_Font_Italic)
 			{
 				TempFontStyle |= PdfSharp.Drawing.XFontStyleEx.Italic;
 			}
 
-			if((FontStyle & PBEx.PBEx_PDF_Font_Strikeout) == PBEx.PBEx_PDF_Font_Strikeout)
+			if((FontStyle & PBEx_PDF_Font_Strikeout) == PBEx_PDF_Font_Strikeout)
 			{
 				TempFontStyle |= PdfSharp.Drawing.XFontStyleEx.Strikeout;
 			}
 
-			if((FontStyle & PBEx.PBEx_PDF_Font_Underline) == PBEx.PBEx_PDF_Font_Underline)
+			if((FontStyle & PBEx_PDF_Font_Underline) == PBEx_PDF_Font_Underline)
 			{
 				TempFontStyle |= PdfSharp.Drawing.XFontStyleEx.Underline;
 			}
@@ -683,7 +683,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -765,7 +765,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -856,7 +856,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -880,7 +880,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -990,7 +990,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -1096,7 +1096,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -1129,7 +1129,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -1158,7 +1158,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
@@ -1176,10 +1176,10 @@ class PBEx
 	{
 		try
 		{
-			byte R = (PdfSharp.Drawing.XColor.FromArgb(Color)).R;
-			byte G = (PdfSharp.Drawing.XColor.FromArgb(Color)).G;
-			byte B = (PdfSharp.Drawing.XColor.FromArgb(Color)).B;
-			int A = (System.Drawing.Color.FromArgb(Color)).A;
+			byte R = PdfSharp.Drawing.XColor.FromArgb(Color).R;
+			byte G = PdfSharp.Drawing.XColor.FromArgb(Color).G;
+			byte B = PdfSharp.Drawing.XColor.FromArgb(Color).B;
+			int A = System.Drawing.Color.FromArgb(Color).A;
 
 			PBIDObject[ID].Color = new PdfSharp.Drawing.XSolidBrush(XColor.FromArgb(A, B, G, R));
 
@@ -1189,7 +1189,7 @@ class PBEx
 		{
 			if(ErrorOutput != IntPtr.Zero)
 			{
-				string TempString = e.Message.ToString();
+				string TempString = e.Message;
 
 				if(TempString.Length > 120)
 				{
