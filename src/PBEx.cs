@@ -120,7 +120,7 @@ class PBEx
 			currentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 			currentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 
-			string TempChar = "";
+			string TempString = "";
 			bool NewInstance = false;
 
 			if(ID == -1)
@@ -136,11 +136,11 @@ class PBEx
 				}
 			}
 
-			TempChar = _CreatePDF(ID);
+			TempString = _CreatePDF(ID);
 
-			if(TempChar.Substring(0, 6) == "Error:")
+			if(TempString.Substring(0, 6) == "Error:")
 			{
-				byte[] TempByte = Encoding.Unicode.GetBytes(TempChar + "\0");
+				byte[] TempByte = Encoding.Unicode.GetBytes(TempString + "\0");
 				Marshal.Copy(TempByte, 0, ErrorOutput, TempByte.Length);
 				return 0;
 			}
@@ -811,7 +811,7 @@ class PBEx
 			currentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 			currentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 
-			string TempChar = "";
+			string TempString = "";
 			bool NewInstance = false;
 
 			if(ID == -1)
@@ -827,16 +827,16 @@ class PBEx
 				}
 			}
 
-			TempChar = _OpenPDF(ID, Path, Password);
+			TempString = _OpenPDF(ID, Path, Password);
 
-			if(TempChar.Substring(0, 6) == "Error:")
+			if(TempString.Substring(0, 6) == "Error:")
 			{
-				if(TempChar.Length > 120)
+				if(TempString.Length > 120)
 				{
-					TempChar = TempChar.Substring(0, 120);
+					TempString = TempString.Substring(0, 120);
 				}
 
-				byte[] TempByte = Encoding.Unicode.GetBytes(TempChar + "\0");
+				byte[] TempByte = Encoding.Unicode.GetBytes(TempString + "\0");
 				Marshal.Copy(TempByte, 0, ErrorOutput, TempByte.Length);
 				return 0;
 			}
