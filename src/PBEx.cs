@@ -1,13 +1,9 @@
 using System;
 using System.Text;
-using System.Drawing;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using PdfSharp.Drawing;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
 using PdfSharp.Drawing.Layout;
-using PdfSharp.Pdf.Security;
 
 class PBEx
 {
@@ -444,7 +440,6 @@ class PBEx
 			XTextFormatter Formatter = new XTextFormatter(Graphic);
 
 			Formatter.DrawString(Text, PBIDObject[ID].Font, PBIDObject[ID].Color, new XRect(PBIDObject[ID].PageMargin_Left, PBIDObject[ID].PageMargin_Top, PBIDObject[ID].Page.Width.Point - (PBIDObject[ID].PageMargin_Right + PBIDObject[ID].PageMargin_Left), PBIDObject[ID].Page.Height.Point - (PBIDObject[ID].PageMargin_Bottom + PBIDObject[ID].PageMargin_Top)), XStringFormats.TopLeft);
-			Graphic.Dispose();
 
 			return 1;
 		}
@@ -514,7 +509,6 @@ class PBEx
 			{
 				Graphic.DrawImage(ImageFile, X, Y, realWidth, realHeight);
 			}
-			Graphic.Dispose();
 
 			return 1;
 		}
